@@ -212,9 +212,6 @@ namespace CinematicSpectator
 
         private void StartShot(ShotSpec spec, float blendSeconds, CameraPose from)
         {
-            // The outgoing spec is recorded before being replaced. A first StartShot after Begin
-            // therefore leaves lastSpec null.
-            lastSpec = shot != null ? shot.Spec : null;
             // The instance receives the indoor and ship flags from this moment; Evaluate reads
             // them as IndoorAtStart and ShipAtStart, so distance limits stay fixed for the whole
             // shot.
@@ -237,6 +234,9 @@ namespace CinematicSpectator
         /// </summary>
         private ShotSpec Pick(bool first)
         {
+            // The outgoing spec is recorded before the next one is picked, so the weight below
+            // falls on an immediate repeat. The first Pick after Begin therefore leaves lastSpec null.
+            lastSpec = shot != null ? shot.Spec : null;
             List<ShotSpec> all = ShotLibrary.All;
             float[] scores = new float[all.Count];
             float total = 0f;
