@@ -234,8 +234,8 @@ namespace CinematicSpectator
         /// </summary>
         private ShotSpec Pick(bool first)
         {
-            // The outgoing spec is recorded before the next one is picked, so the weight below
-            // falls on an immediate repeat. The first Pick after Begin therefore leaves lastSpec null.
+            // The outgoing spec is recorded before the next one is picked, so the repeat weight
+            // below falls on an immediate repeat. The first Pick after Begin leaves lastSpec null.
             lastSpec = shot != null ? shot.Spec : null;
             List<ShotSpec> all = ShotLibrary.All;
             float[] scores = new float[all.Count];
