@@ -229,17 +229,22 @@ namespace Example
 
         private static string State(GameObject label) => label.activeSelf ? "shown" : "hidden";
 
+        /// <summary>Degrees between the camera's view and the direction to the point.</summary>
+        public static float AngleTo(Transform view, Vector3 point)
+        {
+            float dot = Vector3.Dot(view.rotation * Vector3.forward, (point - view.position).normalized);
+            return (float)(Math.Acos(Mathf.Clamp(dot, -1f, 1f)) / Mathf.Deg2Rad);
+        }
+
         /// <summary>The player (or corpse) nearest the middle of the camera's view.</summary>
         private string Framed(Transform view)
         {
-            Vector3 forward = view.rotation * Vector3.forward;
             string best = "nobody";
             float bestAngle = 180f;
             foreach (var player in Players)
             {
                 Vector3 head = player.deadBody != null ? player.deadBody.transform.position : player.bodyParts[0].position;
-                Vector3 toHead = (head - view.position).normalized;
-                float angle = (float)(Math.Acos(Mathf.Clamp(Vector3.Dot(forward, toHead), -1f, 1f)) / Mathf.Deg2Rad);
+                float angle = AngleTo(view, head);
                 if (angle >= bestAngle) continue;
                 bestAngle = angle;
                 best = player.playerUsername + (player.deadBody != null ? "'s body" : "") + " (" + angle.ToString("0", CultureInfo.InvariantCulture) + " deg off centre)";

@@ -1,6 +1,7 @@
 // Each test starts the mod as the loader does, in a fresh round built by the example's host.
 using System;
 using System.IO;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using CinematicSpectator;
 using Example;
@@ -43,11 +44,8 @@ namespace Tests
         protected static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f) =>
             Assert.True((expected - actual).magnitude <= tolerance, "expected " + expected + ", was " + actual);
 
-        /// <summary>Degrees between the camera's view and the direction to the point.</summary>
-        protected static float AngleTo(Transform view, Vector3 point)
-        {
-            float dot = Vector3.Dot(view.rotation * Vector3.forward, (point - view.position).normalized);
-            return (float)(Math.Acos(Math.Clamp(dot, -1f, 1f)) * 180.0 / Math.PI);
-        }
+        /// <summary>Runs the HUD's Start again, through the mod's Harmony postfix.</summary>
+        protected void StartHudAgain() =>
+            typeof(HUDManager).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Host.Hud, null);
     }
 }

@@ -33,7 +33,7 @@ namespace Tests
             var overlay = Plugin.Overlay;
             Assert.Same(Host.Hud.gameObject, overlay.gameObject);
 
-            typeof(HUDManager).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Host.Hud, null);
+            StartHudAgain();
             Assert.Same(controller, Plugin.Controller);
             Assert.Same(overlay, Plugin.Overlay);
 
@@ -69,7 +69,7 @@ namespace Tests
             Run("wait 2");
             Assert.True(Active);
             Assert.Contains("Cinematic mode ON (watching Player 1).", Log.ToString());
-            Assert.InRange(AngleTo(Cam.transform, Head(1)), 0f, 15f);
+            Assert.InRange(Example.Host.AngleTo(Cam.transform, Head(1)), 0f, 15f);
             Assert.InRange(Cam.fieldOfView, 18f, 75f);
             Assert.Equal(0.05f, Cam.nearClipPlane);
             Assert.False(Host.Hud.SpectateBoxesContainer.gameObject.activeSelf || Host.Hud.spectatingPlayerText.gameObject.activeSelf ||
@@ -142,7 +142,7 @@ namespace Tests
             Run("set General SoloDeathCamDuration 3", "leave 1", "die 0", "round allPlayersDead 1", "round overrideSpectateCamera 1", "wait 2.9");
             Assert.True(Active);
             Assert.Contains("Solo death camera ON (watching own corpse).", Log.ToString());
-            Assert.InRange(AngleTo(Cam.transform, Host.Players[0].deadBody.transform.position), 0f, 15f);
+            Assert.InRange(Example.Host.AngleTo(Cam.transform, Host.Players[0].deadBody.transform.position), 0f, 15f);
 
             Run("wait 2");
             Assert.False(Active);
@@ -162,7 +162,7 @@ namespace Tests
             var lengths = Regex.Matches(Log.ToString(), @"Shot -> \w+ \(distance [\d.]+-[\d.]+m, ([\d.]+)s\)")
                 .Select(match => float.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture)).ToList();
             Assert.Equal(new[] { 3f, 3f, 3f, 3f }, lengths);
-            Assert.InRange(AngleTo(Cam.transform, Head(1)), 0f, 15f);
+            Assert.InRange(Example.Host.AngleTo(Cam.transform, Head(1)), 0f, 15f);
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 // The rules and branches the jobs rest on: key parsing, shot choice and length, distance caps,
 // walls and floors, focus tracking, what End puts back, re-attaching and the letterbox.
 using System.Linq;
-using System.Reflection;
 using CinematicSpectator;
 using GameNetcodeStuff;
 using UnityEngine;
@@ -191,7 +190,7 @@ namespace Tests
             Object.Destroy(Plugin.Controller);
             Run("wait 0.1");
 
-            typeof(HUDManager).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Host.Hud, null);
+            StartHudAgain();
             Run("wait 0.1");
             Assert.True(Plugin.Controller != null && overlay == null && Plugin.Overlay != null);
             Assert.Same(Host.Hud.gameObject, Plugin.Controller.gameObject);

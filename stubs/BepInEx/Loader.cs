@@ -69,9 +69,10 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            if (entries.TryGetValue(section + "." + key, out var existing)) return (ConfigEntry<T>)existing;
+            string id = section + "." + key;
+            if (entries.TryGetValue(id, out var existing)) return (ConfigEntry<T>)existing;
             var entry = new ConfigEntry<T>(configDescription, defaultValue);
-            entries.Add(section + "." + key, entry);
+            entries.Add(id, entry);
             return entry;
         }
     }

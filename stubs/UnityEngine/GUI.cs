@@ -34,7 +34,7 @@ namespace UnityEngine
             calls.Add(new DrawCall("texture", position, color, image.name));
 
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) =>
-            calls.Add(new DrawCall("texture", position, color, image.name));
+            DrawTexture(position, image);
 
         public static void Label(Rect position, string text, GUIStyle style) =>
             calls.Add(new DrawCall("label", position, color, text));
