@@ -142,9 +142,15 @@ namespace CinematicSpectator
         {
             if (!Plugin.Enabled.Value)
             {
-                // Disabling the option ends the mode with the labels restored, and clears the
-                // overrides and the death clock so that re-enabling starts a fresh delay.
+                // Disabling the option ends the mode with the labels restored (a solo run's once the
+                // player is alive), and clears the overrides and the death clock so that
+                // re-enabling starts a fresh delay.
                 if (active) End(true);
+                if (pendingUiRestore && local != null && !local.isPlayerDead)
+                {
+                    RestoreSpectateUi();
+                    pendingUiRestore = false;
+                }
                 manualOn = manualOff = false;
                 deadSince = -1f;
                 return;

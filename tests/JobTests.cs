@@ -153,6 +153,12 @@ namespace Tests
 
             Run("revive 0", "round allPlayersDead 0", "round overrideSpectateCamera 0", "wait 0.1");
             Assert.True(LabelsShown);
+
+            // Switched off during a solo run, the mod still gives the labels back on revive.
+            Run("die 0", "round allPlayersDead 1", "wait 2");
+            Assert.True(Active);
+            Run("set General Enabled false", "wait 0.1", "revive 0", "round allPlayersDead 0", "wait 0.1");
+            Assert.True(LabelsShown);
         }
 
         [Fact]
