@@ -202,12 +202,12 @@ namespace CinematicSpectator
                 HandleKeys();
             }
 
-            bool soloFlagRaised = round.overrideSpectateCamera || round.allPlayersDead;
+            bool gameDrivesCamera = round.overrideSpectateCamera || round.allPlayersDead;
             bool soloCandidate = IsSoloCase(round, local);
 
             // When the game drives the spectate camera itself, stay out of the way - unless
             // this is a solo death, which this camera handles.
-            if (soloFlagRaised)
+            if (gameDrivesCamera)
             {
                 // Either flag without a solo case ends the mode and clears manualOn, so an earlier
                 // toggle does not bring it back once the flag drops.
@@ -225,21 +225,19 @@ namespace CinematicSpectator
                 }
             }
 
-            bool soloDeath = soloCandidate;
-            bool inSpecialAnimation = local.isInGameOverAnimation > 0f;
+            bool inGameOverAnimation = local.isInGameOverAnimation > 0f;
             // Example: with ActivationDelay 2 and death seen at t=10, pastDelay becomes true at
             // t=12.
             bool pastDelay = Time.time - deadSince >= Plugin.ActivationDelay.Value;
-            bool regularGameEnd = !inSpecialAnimation;
             // manualOff blocks everything. manualOn starts the mode at once, ignoring the delay.
             // Otherwise ActivateOnDeath or a solo death starts it after the delay. Nothing starts
             // while isInGameOverAnimation is above zero.
-            bool automatic = !manualOff && (manualOn && regularGameEnd ||
-                                            ((Plugin.ActivateOnDeath.Value || soloDeath) && pastDelay && regularGameEnd));
+            bool shouldBeActive = !manualOff && (manualOn && !inGameOverAnimation ||
+                                                 ((Plugin.ActivateOnDeath.Value || soloCandidate) && pastDelay && !inGameOverAnimation));
 
             // Begin and End run only on a change of state, and End(true) here restores the labels.
-            if (automatic && !active) Begin();
-            else if (!automatic && active) End(true);
+            if (shouldBeActive && !active) Begin();
+            else if (!shouldBeActive && active) End(true);
 
             if (active)
             {
