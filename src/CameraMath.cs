@@ -110,14 +110,14 @@ namespace CinematicSpectator
             Spec = spec;
 
             // The config minimum is floored at 2 s, and the maximum is kept at least 0.5 s above
-            // it. With the defaults 6 and 11 and a spec of 6..10: absoluteMin = 6, absoluteMax =
-            // 10, and Duration is drawn from 6..10. A config of 30 and 20 gives max = 30.5, so the
-            // range never inverts.
+            // it. With the defaults 6 and 11 and a spec of 6..10: shotMin = 6, shotMax = 10, and
+            // Duration is drawn from 6..10. A config of 30 and 20 gives max = 30.5, so the range
+            // never inverts.
             float min = Mathf.Max(2f, Plugin.MinShotLength.Value);
             float max = Mathf.Max(min + 0.5f, Plugin.MaxShotLength.Value);
-            float absoluteMin = Mathf.Clamp(spec.MinTime, min, max);
-            float absoluteMax = Mathf.Clamp(spec.MaxTime, absoluteMin, max);
-            Duration = Mathf.Max(0.5f, Random.Range(absoluteMin, absoluteMax));
+            float shotMin = Mathf.Clamp(spec.MinTime, min, max);
+            float shotMax = Mathf.Clamp(spec.MaxTime, shotMin, max);
+            Duration = Mathf.Max(0.5f, Random.Range(shotMin, shotMax));
 
             // Small per-showing variation: distance ±8%, azimuth ±6, height ±0.2, FOV factor
             // ±4.5%; the values are fixed for the life of this instance.
