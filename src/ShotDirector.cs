@@ -402,10 +402,10 @@ namespace CinematicSpectator
             // First lifted above the floor under the player, then pulled in front of any wall
             // between focus and camera, then checked against the ground right under the new spot.
             point = ClampAboveFloor(focus, point);
-            Vector3 resolved = Resolve(focus, point);
+            point = Resolve(focus, point);
 
             // Re-clamp after the sweep: a moved camera must never sink into the floor.
-            point = KeepAboveGround(resolved);
+            point = KeepAboveGround(point);
 
             // The look target runs ahead of the head by velocity × Lead seconds, so a moving
             // player has room in front of them in frame.
