@@ -134,10 +134,10 @@ namespace CinematicSpectator
             {
                 // Each 128-texel tile spans 150 px, so a texel is about 1.17 px, and a 1920-wide
                 // screen repeats the tile 12.8 times.
-                float tiles = 150f;
+                float tileSize = 150f;
                 GUI.color = new Color(1f, 1f, 1f, 0.05f);
                 GUI.DrawTextureWithTexCoords(new Rect(0f, 0f, width, height), grainTexture,
-                    new Rect(grainOffsetX, grainOffsetY, width / tiles, height / tiles));
+                    new Rect(grainOffsetX, grainOffsetY, width / tileSize, height / tileSize));
             }
 
             // Bars under half a pixel are skipped.
